@@ -394,7 +394,7 @@ public sealed class WindowsUiDriver : IUiDriver, IDisposable
             (focus as WindowsUiElement)?.Element.Focus();
             // "Ctrl+Shift+A" splits into three keys pressed together; empty segments are dropped,
             // so "Ctrl++" loses the plus and "" leaves nothing to press.
-            var parsed = keys.Split('+', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+            var parsed = keys.Split('+').Select(k => k.Trim()).Where(k => k.Length > 0)
                              .Select(ParseKey).ToArray();
             if (parsed.Length == 1) Keyboard.Press(parsed[0]);
             else Keyboard.TypeSimultaneously(parsed);
@@ -485,19 +485,19 @@ public sealed class WindowsUiDriver : IUiDriver, IDisposable
             CaptureImage image;
             switch (mode)
             {
-                case CaptureMode.Screen:
+                case CaptureMode.FULL_DESKTOP:
                     image = FlaUI.Core.Capturing.Capture.Screen();
                     break;
-                case CaptureMode.Element:
-                case CaptureMode.Region:
+                case CaptureMode.TARGET_WINDOW:
+                case CaptureMode.TARGET_REGION:
                     // Region has no separate handling: with an element target it captures that
                     // element, otherwise the full screen.
                     image = target is WindowsUiElement wel
                         ? FlaUI.Core.Capturing.Capture.Element(wel.Element)
                         : FlaUI.Core.Capturing.Capture.Screen();
                     break;
-                case CaptureMode.Window:
-                case CaptureMode.Auto:
+                case CaptureMode.ACTIVE_WINDOW:
+                case CaptureMode.DIALOG:
                     image = CaptureForeground();
                     break;
                 default:

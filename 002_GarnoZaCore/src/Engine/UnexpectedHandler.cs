@@ -33,7 +33,7 @@ public sealed record UnexpectedDecision(
 public sealed class DefaultRecoveryPolicy : IRecoveryPolicy
 {
     /// <summary>Actions the policy is willing to consider autonomously.</summary>
-    public IReadOnlySet<string> AutoRecoverableActions { get; init; }
+    public ISet<string> AutoRecoverableActions { get; init; }
         = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { RecoveryActions.Relogin, RecoveryActions.Retry, RecoveryActions.Wait };
 
     /// <summary>Minimum AI confidence required to even consider auto-recovery.</summary>
@@ -73,7 +73,7 @@ public static class RecoveryActions
     /// Case-insensitive, so "retry" and "RETRY" are the same action, consistent with the
     /// comparisons in the policy.
     /// </summary>
-    public static readonly IReadOnlySet<string> All = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+    public static readonly ISet<string> All = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         { Relogin, Retry, Wait, Human, Abort };
 }
 

@@ -20,8 +20,9 @@ public static partial class VariableResolver
     /// Names start with a letter or underscore and may contain dots and hyphens, e.g.
     /// ${order.id-2}; "${2x}" is not a placeholder and stays as literal text.
     /// </summary>
-    [GeneratedRegex(@"\$\{([A-Za-z_][A-Za-z0-9_.\-]*)\}")]
-    private static partial Regex Placeholder();
+    private static readonly Regex PlaceholderRegex = new(@"\$\{([A-Za-z_][A-Za-z0-9_.\-]*)\}", RegexOptions.Compiled);
+
+    private static Regex Placeholder() => PlaceholderRegex;
 
     public static string Resolve(string? template, IReadOnlyDictionary<string, string> variables)
     {
@@ -42,7 +43,7 @@ public static partial class VariableResolver
     {
         if (string.IsNullOrEmpty(template)) return Array.Empty<string>();
         // Duplicates are removed so each name is reported once, in first-occurrence order.
-        return Placeholder().Matches(template).Select(m => m.Groups[1].Value).Distinct().ToList();
+        return Placeholder().Matches(template).Cast<Match>().Select(m => m.Groups[1].Value).Distinct().ToList();
     }
 
     public static bool ContainsPlaceholder(string? template)

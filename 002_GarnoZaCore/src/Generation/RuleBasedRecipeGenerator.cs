@@ -30,7 +30,7 @@ public sealed class RuleBasedRecipeGenerator : IRecipeGenerator
             Unexpected = new UnexpectedSpec { Action = request.UnexpectedAction },
         };
 
-        var mappingCtx = new MappingContext(ExternalSystemId: null, ProcessName: process, RecipeId: request.RecipeId);
+        var mappingCtx = new MappingContext(CustomerId: null, Application: process, RecipeId: request.RecipeId);
         var builtinMappings = new InMemoryMappingRepository(request.Mappings.Select(kv => new MappingTable
         {
             Id = kv.Key, Scope = MappingScope.RECIPE, RecipeId = request.RecipeId,
@@ -370,7 +370,7 @@ public sealed class RuleBasedRecipeGenerator : IRecipeGenerator
         {
             if (hintVal.Length == 0 || !text.Contains(hintVal, StringComparison.Ordinal)) continue;
             used.Add(field);
-            text = text.Replace(hintVal, "${" + field + "}", StringComparison.Ordinal);
+            text = text.Replace(hintVal, "${" + field + "}");
         }
 
         if (text != value)

@@ -13,12 +13,16 @@ public sealed record CandidateRequest(
     MappingContext Context);
 
 /// <summary>
+/// Suggests mapping candidates for a request.
 /// Produces mapping candidates for one field. Must return an empty list rather than null when it
 /// has nothing; the "none" provider shows that case.
 /// </summary>
 public interface IMappingCandidateProvider
 {
     string Name { get; }
+    /// <summary>
+    /// Candidates are suggestions only.
+    /// </summary>
     IReadOnlyList<MappingCandidate> Suggest(CandidateRequest request);
 }
 

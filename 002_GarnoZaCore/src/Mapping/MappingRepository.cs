@@ -6,10 +6,14 @@ using YamlDotNet.Serialization.NamingConventions;
 namespace GarnoZa.Core.Mapping;
 
 /// <summary>
+/// Abstraction for storing and looking up mapping tables.
 /// テーブルの保存・取得。**Boundary 3 を担うのはこれではなく JSON Schema 検証**（ここは型付きで読むだけ）。
 /// </summary>
 public interface IMappingRepository
 {
+    /// <summary>
+    /// May return several tables for one id, narrowed by the context.
+    /// </summary>
     IReadOnlyList<MappingTable> Find(string mappingId, MappingContext ctx);
     IReadOnlyList<MappingTable> All();
     void Save(MappingTable table);

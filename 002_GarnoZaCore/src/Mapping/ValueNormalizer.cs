@@ -6,11 +6,13 @@ namespace GarnoZa.Core.Mapping;
 /// <summary>源值字串的正規化（比對用）。</summary>
 public static partial class ValueNormalizer
 {
-    [GeneratedRegex(@"[-‐‑‒–—―−－]")]
-    private static partial Regex Hyphens();
+    private static readonly Regex HyphensRegex = new(@"[-‐‑‒–—―−－]", RegexOptions.Compiled);
 
-    [GeneratedRegex(@"\s+")]
-    private static partial Regex Spaces();
+    private static readonly Regex SpacesRegex = new(@"\s+", RegexOptions.Compiled);
+
+    private static Regex Hyphens() => HyphensRegex;
+
+    private static Regex Spaces() => SpacesRegex;
 
     /// <summary>NFKC → 各式破折號（含全形－）統一為 "-" → 連續空白摺疊 → trim → 小寫。</summary>
     public static string Normalize(string value)

@@ -30,7 +30,7 @@ public static class Actions
     /// Uses the default ordinal comparer, so membership is case-sensitive: "click" is not in this
     /// set.
     /// </summary>
-    public static readonly IReadOnlySet<string> All = new HashSet<string>
+    public static readonly ISet<string> All = new HashSet<string>
     {
         WaitWindow, SetText, Click, Select, Check, KeyPress, Wait, WaitFor,
         ReadText, Capture, Assert, Branch, AiAnalyze, HumanApproval, Complete, Fail,

@@ -214,14 +214,14 @@ internal sealed class DemoForm : Form
 
         var result = engine.Execute(recipe, job);
 
-        // Success is green, Blocked gold, and any other status orange.
-        var color = result.Status == ExecutionStatus.Success ? Color.FromArgb(120, 230, 160)
-                  : result.Status == ExecutionStatus.Blocked ? Color.Gold
+        // SUCCESS is green, HUMAN_REQUIRED gold, and any other status orange.
+        var color = result.Status == ExecutionStatus.SUCCESS ? Color.FromArgb(120, 230, 160)
+                  : result.Status == ExecutionStatus.HUMAN_REQUIRED ? Color.Gold
                   : Color.Orange;
         Log($"\n=== 完了: {result.Status} ===", color);
 
         // This message names TOYOTA literally; it goes stale if SampleJob's maker changes.
-        if (result.Status == ExecutionStatus.Success)
+        if (result.Status == ExecutionStatus.SUCCESS)
         {
             Log($"車名は入力コード \"TOYOTA\" を Mapping で「トヨタ」に変換して選択しました。もう一度押すと別IDで再実行します。",
                 Color.FromArgb(160, 185, 235));

@@ -144,7 +144,7 @@ internal sealed class LoginForm : WinForms.Form
         while (!ct.IsCancellationRequested)
         {
             TcpClient client;
-            try { client = await listener.AcceptTcpClientAsync(ct); }
+            try { client = await listener.AcceptTcpClientAsync(); }
             catch { break; }
             // Each connection is handled without awaiting, so a slow or stray client does not hold
             // up the next accept.
