@@ -42,9 +42,9 @@ public sealed class RecipeEngine
         private readonly Job _job;
         private readonly ExecutionResult _result;
         private readonly Dictionary<string, string> _vars;
-        private MappingContext _ctx = new(null, null, null);
-        private MappingResolver? _mappings;
-        private SelectValueResolver? _selects;
+        private readonly MappingContext _ctx;
+        private readonly MappingResolver _mappings;
+        private readonly SelectValueResolver _selects;
         private IUiElement? _scope;
         private RecipeStep? _step;
         private int? _stepIndex;
@@ -63,6 +63,21 @@ public sealed class RecipeEngine
                 JobId = job.JobId, BusinessKey = job.BusinessKey, WorkerId = _o.WorkerId,
                 Attempt = job.Attempt, StartedAt = DateTimeOffset.Now,
             };
+            foreach (var p in recipe.Parameters)
+                if (!_vars.ContainsKey(p.Name) && p.Default is not null)
+                    _vars[p.Name] = p.Default;
+
+            // The recipe's own tables come first, as RECIPE-scope tables of this recipe.
+            var repo = new CompositeMappingRepository(
+                new InMemoryMappingRepository(recipe.Mappings.Select(kv => new MappingTable
+                {
+                    Id = kv.Key, Scope = MappingScope.RECIPE, RecipeId = recipe.Id,
+                    Entries = new Dictionary<string, string>(kv.Value, StringComparer.Ordinal),
+                })),
+                _o.MappingRepository);
+            _ctx = new MappingContext(job.CustomerId, recipe.Application?.Process, recipe.Id);
+            _mappings = new MappingResolver(repo);
+            _selects = new SelectValueResolver(repo, _o.CandidateProvider, _o.ValueResolution);
         }
 
         public ExecutionResult Execute()
@@ -81,21 +96,6 @@ public sealed class RecipeEngine
                 if (errors.Count > 0)
                     throw new StopException(ExecutionStatus.FAILED, "VALIDATION_FAILED",
                         "validation failed: " + string.Join("; ", errors));
-
-                foreach (var p in _recipe.Parameters)
-                    if (!_vars.ContainsKey(p.Name) && p.Default is not null)
-                        _vars[p.Name] = p.Default;
-
-                var repo = new CompositeMappingRepository(
-                    new InMemoryMappingRepository(_recipe.Mappings.Select(kv => new MappingTable
-                    {
-                        Id = kv.Key, Scope = MappingScope.RECIPE, RecipeId = _recipe.Id,
-                        Entries = new Dictionary<string, string>(kv.Value, StringComparer.Ordinal),
-                    })),
-                    _o.MappingRepository);
-                _ctx = new MappingContext(_job.CustomerId, _recipe.Application?.Process, _recipe.Id);
-                _mappings = new MappingResolver(repo);
-                _selects = new SelectValueResolver(repo, _o.CandidateProvider, _o.ValueResolution);
 
                 _o.IdempotencyStore.Begin(Record(null));
                 begun = true;
@@ -183,7 +183,7 @@ public sealed class RecipeEngine
                 case Actions.SetText:
                 {
                     var value = Resolve(step.Value);
-                    if (step.Mapping is not null && _mappings!.Resolve(step.Mapping, value, _ctx) is { } hit)
+                    if (step.Mapping is not null && _mappings.Resolve(step.Mapping, value, _ctx) is { } hit)
                         value = hit.Value;
                     _driver.SetText(Find(step.Target!, Timeout(step)), value);
                     break;
@@ -260,7 +260,7 @@ public sealed class RecipeEngine
             var options = _driver.GetOptions(element);
             var source = Resolve(step.Value);
             var field = VariableResolver.ReferencedVariables(step.Value).FirstOrDefault();
-            var res = _selects!.Resolve(source, options, step.Mapping, _ctx, field);
+            var res = _selects.Resolve(source, options, step.Mapping, _ctx, field);
             if (!res.Resolved)
             {
                 _result.PendingMappings.Add(new PendingMapping
