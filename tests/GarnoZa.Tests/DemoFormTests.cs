@@ -9,13 +9,25 @@ public sealed class DemoFormTests
     private static IEnumerable<WinForms.Control> All(WinForms.Control parent) =>
         parent.Controls.Cast<WinForms.Control>().SelectMany(c => new[] { c }.Concat(All(c)));
 
-    /// <summary>Ends the programs the demo started; under Mono they show as mono processes with the exe in their command line.</summary>
-    private static void Kill(string exe)
+    /// <summary>The ids of the programs running an exe; under Mono they show as mono processes with the exe in their command line.</summary>
+    private static HashSet<int> Running(string exe)
     {
+        var ids = new HashSet<int>();
         foreach (var p in Process.GetProcesses().Where(p => p.Id != Process.GetCurrentProcess().Id))
         {
-            try { if (File.ReadAllText($"/proc/{p.Id}/cmdline").Contains(exe)) p.Kill(); }
+            try { if (File.ReadAllText($"/proc/{p.Id}/cmdline").Contains(exe)) ids.Add(p.Id); }
             catch (IOException) { }
+        }
+        return ids;
+    }
+
+    /// <summary>Ends only the programs the demo started: those not running before the buttons were pressed.</summary>
+    private static void KillStarted(string exe, HashSet<int> before)
+    {
+        foreach (var id in Running(exe).Except(before))
+        {
+            try { Process.GetProcessById(id).Kill(); }
+            catch (ArgumentException) { }
         }
     }
 
@@ -25,6 +37,8 @@ public sealed class DemoFormTests
         using var form = new DemoForm();
         form.Show();
         WinForms.Button Button(string text) => All(form).OfType<WinForms.Button>().Single(b => b.Text == text);
+        var samplesBefore = Running("ShakenSample.exe");
+        var recordersBefore = Running("GarnoZaRecorder.exe");
         try
         {
             Button("サンプルアプリを起動").PerformClick();
@@ -37,8 +51,8 @@ public sealed class DemoFormTests
         }
         finally
         {
-            Kill("ShakenSample.exe");
-            Kill("GarnoZaRecorder.exe");
+            KillStarted("ShakenSample.exe", samplesBefore);
+            KillStarted("GarnoZaRecorder.exe", recordersBefore);
         }
     }
 }

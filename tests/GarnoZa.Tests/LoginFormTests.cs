@@ -16,6 +16,7 @@ public sealed class LoginFormTests : IDisposable
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "GarnoZa", "login.json");
 
     private readonly string? _before = File.Exists(SavedLogin) ? File.ReadAllText(SavedLogin) : null;
+    private readonly bool _folderBefore = Directory.Exists(Path.GetDirectoryName(SavedLogin));
     private readonly List<string> _messageBoxes = new();
     private readonly WinForms.Timer _dismiss = new() { Interval = 100 };
 
@@ -38,6 +39,7 @@ public sealed class LoginFormTests : IDisposable
         _dismiss.Dispose();
         if (_before is null) File.Delete(SavedLogin);
         else File.WriteAllText(SavedLogin, _before);
+        if (!_folderBefore) Directory.Delete(Path.GetDirectoryName(SavedLogin)!);
     }
 
     private static IEnumerable<WinForms.Control> All(WinForms.Control parent) =>
@@ -49,6 +51,8 @@ public sealed class LoginFormTests : IDisposable
     [Fact]
     public void A_manual_sign_in_needs_a_port_id_and_is_remembered_for_the_next_start()
     {
+        // Start from no saved sign-in; Dispose puts back what the file held.
+        if (_before is not null) File.Delete(SavedLogin);
         using var login = new LoginForm();
         login.Shown += (_, _) =>
         {
