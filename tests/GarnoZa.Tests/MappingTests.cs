@@ -72,6 +72,29 @@ public sealed class MappingTests
     }
 
     [Fact]
+    public void Approving_for_an_application_leaves_another_customers_table_of_it_alone()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "garnoza-map-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            var repo = new FileMappingRepository(dir);
+            var other = Table(MappingScope.APPLICATION, ("A", "other"));
+            other.CustomerId = "C2";
+            repo.Save(other);
+            var resolver = new MappingResolver(repo);
+            resolver.Approve("CAR", "B", "mine", MappingScope.APPLICATION, Ctx with { Application = "shakensample" });
+
+            Assert.Equal("mine", resolver.Resolve("CAR", "B", Ctx)?.Value);
+            var others = resolver.Resolve("CAR", "A", Ctx with { CustomerId = "C2", RecipeId = "R2" })!;
+            Assert.Equal(("other", "A"), (others.Value, Assert.Single(others.Table.Entries.Keys)));
+        }
+        finally
+        {
+            Directory.Delete(dir, true);
+        }
+    }
+
+    [Fact]
     public void Select_values_resolve_through_mapping_exact_normalized_and_candidates()
     {
         var repo = new InMemoryMappingRepository([Table(MappingScope.GLOBAL, ("TOYOTA", "トヨタ"), ("HONDA", "ホンダ"))]);

@@ -44,10 +44,10 @@ public sealed class RuleBasedRecipeGenerator : IRecipeGenerator
         if (string.IsNullOrWhiteSpace(process))
             result.Warnings.Add("target process is unknown; set application.process before use.");
 
-        // A null process keeps every event, and an event with no ProcessName is kept whatever the
-        // target is.
+        // A null or blank process keeps every event, and an event with no ProcessName is kept
+        // whatever the target is.
         var events = session.Events
-            .Where(e => process is null || e.ProcessName is null ||
+            .Where(e => string.IsNullOrWhiteSpace(process) || e.ProcessName is null ||
                         string.Equals(e.ProcessName, process, StringComparison.OrdinalIgnoreCase))
             .OrderBy(e => e.Seq)
             .ToList();
@@ -403,7 +403,7 @@ public sealed class RuleBasedRecipeGenerator : IRecipeGenerator
     }
 
     private static readonly Regex ControlPrefix = new(
-        @"^(txt|cmb|cbo|chk|lst|ddl|rdo|edt|num|dt|sel)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+        @"^(txt|cmb|cbo|chk|lst|ddl|rdo|edt|num|dt|sel)(?=(?-i:[A-Z0-9_])|$)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     private static readonly Regex ControlSuffix = new(
         @"(TextBox|ComboBox|Combo|CheckBox|Edit|Input|Field|List|DropDown|Select)$",
@@ -411,8 +411,8 @@ public sealed class RuleBasedRecipeGenerator : IRecipeGenerator
 
     /// <summary>
     /// Finds a field whose name matches the control's own AutomationId/Name once common
-    /// control prefixes/suffixes (txt/cmb/chk, …TextBox/…ComboBox, …) are stripped and
-    /// separators are normalised away. Returns null when neither identifier resolves.
+    /// control prefixes/suffixes (txt/cmb/chk before a capital, digit or "_", …TextBox/…ComboBox,
+    /// …) are stripped and separators are normalised away. Returns null when neither identifier resolves.
     /// Case- and separator-insensitive, so "txtOrderId", "OrderId" and "Order_Id" all
     /// collapse to "orderid".
     /// </summary>

@@ -137,7 +137,8 @@ public sealed class FileMappingRepository : IMappingRepository
     public string PathFor(MappingTable t)
     {
         // Only these three scopes add a key to the file name. Any other scope, or a null key,
-        // produces "Id.Scope.yaml".
+        // produces "Id.Scope.yaml". An APPLICATION or RECIPE table restricted to a customer also
+        // adds the customer, so it does not share a file with the unrestricted table.
         var scopeKey = t.Scope switch
         {
             MappingScope.CUSTOMER => t.CustomerId,
@@ -146,6 +147,7 @@ public sealed class FileMappingRepository : IMappingRepository
             _ => null,
         };
         var name = scopeKey == null ? $"{t.Id}.{t.Scope}" : $"{t.Id}.{t.Scope}.{Sanitize(scopeKey)}";
+        if (t.Scope is MappingScope.APPLICATION or MappingScope.RECIPE && t.CustomerId != null) name += "." + Sanitize(t.CustomerId);
         return Path.Combine(Directory, name + ".yaml");
     }
 

@@ -53,13 +53,14 @@ public sealed class MappingResolver
     public MappingTable Approve(string mappingId, string sourceValue, string targetValue,
         MappingScope scope, MappingContext ctx, string approvedBy = null)
     {
-        // Only the context field matching the scope is compared, so a GLOBAL table matches on Id
-        // and scope alone.
+        // The context field matching the scope is compared, so a GLOBAL table matches on Id and
+        // scope alone; an APPLICATION or RECIPE table restricted to another customer is skipped.
         var existing = _repo.All().FirstOrDefault(t =>
             t.Id.Equals(mappingId, StringComparison.OrdinalIgnoreCase) && t.Scope == scope &&
             (scope != MappingScope.CUSTOMER || Same(t.CustomerId, ctx.CustomerId)) &&
             (scope != MappingScope.APPLICATION || Same(t.Application, ctx.Application)) &&
-            (scope != MappingScope.RECIPE || Same(t.RecipeId, ctx.RecipeId)));
+            (scope != MappingScope.RECIPE || Same(t.RecipeId, ctx.RecipeId)) &&
+            (scope is not (MappingScope.APPLICATION or MappingScope.RECIPE) || t.CustomerId == null || Same(t.CustomerId, ctx.CustomerId)));
 
         // A new table stores only the context field of its own scope; the others stay null.
         var table = existing ?? new MappingTable
