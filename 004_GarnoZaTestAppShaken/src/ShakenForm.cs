@@ -298,11 +298,10 @@ internal sealed class ShakenForm : Form {
     /// </summary>
     void Load(Rec r) {
         _id.Text = r.Id; _regNo.Text = r.RegNo; _regDate.Text = r.RegDate; _firstReg.Text = r.FirstReg;
-        // Assigning a value that is not in the list, including an empty string, leaves the
-        // existing selection unchanged. So a record saved without a fuel does not clear the fuel
-        // shown on screen.
+        // Assigning a car name that is not in the list leaves the existing selection unchanged.
+        // The fuel is set by index, so a record saved without a fuel clears the fuel shown on screen.
         _carName.SelectedItem = r.CarName; _model.Text = r.Model; _chassisNo.Text = r.ChassisNo;
-        _engineModel.Text = r.Engine; _displacement.Text = r.Displacement; _fuel.SelectedItem = r.Fuel;
+        _engineModel.Text = r.Engine; _displacement.Text = r.Displacement; _fuel.SelectedIndex = _fuel.Items.IndexOf(r.Fuel);
         _owner.Text = r.Owner; _expiry.Text = r.Expiry;
         // The fixed combos are set only when the stored text is one of their items. Otherwise the
         // current selection stays.
@@ -329,9 +328,10 @@ internal sealed class ShakenForm : Form {
         if (id.Length == 0) {
             // An ID is assigned automatically only when the ID box is empty, and it is written
             // back so the user sees it. For example, after two automatic saves the next one gets
-            // R0003. The counter never goes down and does not check for typed-in IDs, so a typed
-            // R0003 already in the list is updated rather than duplicated.
-            id = $"R{++_autoId:D4}"; _id.Text = id;
+            // R0003. The counter never goes down and skips IDs already in the list, so a typed-in
+            // R0003 is not overwritten by an automatic save.
+            do id = $"R{++_autoId:D4}"; while (FindRow(id) != null);
+            _id.Text = id;
         }
         var rec = Capture(id);
         // The same ID, matched case-insensitively, overwrites the existing row in place, so IDs

@@ -89,6 +89,18 @@ public sealed class ShakenFormTests : IDisposable
     }
 
     [Fact]
+    public void An_automatic_id_skips_an_id_typed_in_earlier()
+    {
+        C<WinForms.TextBox>("txtId").Text = "r0001";
+        Register("大阪300の1234", "トヨタ");
+        C<WinForms.Button>("btnClear").PerformClick();
+        Register("神戸500さ7", "マツダ");
+
+        Assert.Equal("登録完了: 神戸500さ7（ID R0002）", Status);
+        Assert.Equal(["r0001", "R0002"], Grid.Rows.Cast<WinForms.DataGridViewRow>().Select(r => r.Cells["cId"].Value));
+    }
+
+    [Fact]
     public void Search_reports_an_empty_or_unknown_id()
     {
         C<WinForms.Button>("btnSearch").PerformClick();
