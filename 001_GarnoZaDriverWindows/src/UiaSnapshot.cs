@@ -27,7 +27,16 @@ internal static class UiaSnapshot
         if (pid <= 0) return null;
         var s = ProcessNames.GetOrAdd(pid, id =>
         {
-            try { using var p = Process.GetProcessById(id); return p.ProcessName; }
+            try
+            {
+                // The process is kept open so that its exit drops the entry before the pid can be
+                // reused; one whose exit cannot be watched keeps its name for good.
+                var p = Process.GetProcessById(id);
+                var name = p.ProcessName;
+                try { p.EnableRaisingEvents = true; p.Exited += (_, _) => { ProcessNames.TryRemove(id, out _); p.Dispose(); }; }
+                catch { p.Dispose(); }
+                return name;
+            }
             catch { return ""; }
         });
         // A failed lookup is cached as an empty string, so a dead or inaccessible pid is never

@@ -504,7 +504,8 @@ public sealed class WindowsUiDriver : IUiDriver, IDisposable
                     image = FlaUI.Core.Capturing.Capture.Screen();
                     break;
             }
-            image.ToFile(outputPath);
+            // The image holds a bitmap, so it is disposed once written.
+            using (image) image.ToFile(outputPath);
             // The reported mode is the one requested, even when the capture fell back to the full
             // screen.
             return new CaptureResult(true, outputPath, mode.ToString());
